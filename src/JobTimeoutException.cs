@@ -1,0 +1,16 @@
+using System;
+
+namespace Mathworks.HpcServerSoaClient
+{
+    /// <summary>
+    /// Marks a job that exceeded its timeout.
+    /// </summary>
+    class JobTimeoutException : HpcServerClientException
+    {
+        public JobTimeoutException(String message)
+            : base(message)
+        {
+
+        }
+    }
+}
