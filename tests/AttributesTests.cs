@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Mathworks.HpcServerSoaClient;
 using Microsoft.Hpc.Scheduler.Session;
 using Xunit;
 

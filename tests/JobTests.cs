@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Mathworks.HpcServerSoaClient;
 using Microsoft.Hpc.Scheduler;
 using Microsoft.Hpc.Scheduler.Properties;
 using Xunit;
@@ -55,7 +54,7 @@ namespace Mathworks.HpcServerSoaClient.Tests
 		[Fact]
 		public void everyTaskOfAJobRunsWithItsOwnLocation()
 		{
-			string jobName = submitThreeTasks("echo $TASK_LOCATION", 60);
+			string jobName = submitThreeTasks("echo $TASK_LOCATION");
 
 			waitForJobsFinished(fManager.getJobIds(jobName));
 			for(int task = 1; task <= 3; task++)
@@ -78,7 +77,7 @@ namespace Mathworks.HpcServerSoaClient.Tests
 			Environment.SetEnvironmentVariable("HPCSERVERSOACLIENT_MAX_REQUESTS", "1");
 			try
 			{
-				submitThreeTasks("echo ran", 60);
+				submitThreeTasks("echo ran");
 				waitFor(() => Enumerable.Range(1, 3).All(task => File.Exists(inFolder("Task" + task + ".log"))));
 			}
 			finally
@@ -135,10 +134,10 @@ namespace Mathworks.HpcServerSoaClient.Tests
 			Assert.True(isDropped(jobName));
 		}
 
-		private string submitThreeTasks(string script, int timeout)
+		private string submitThreeTasks(string script)
 		{
 			int[] tasks = { 1, 2, 3 };
-			return fManager.submitMultipleTaskSoaJob(SHELL, "-c \"" + script + "\"", timeout, 2, null, null, new string[0, 2], 1, 3,
+			return fManager.submitMultipleTaskSoaJob(SHELL, "-c \"" + script + "\"", 60, 2, null, null, new string[0, 2], 1, 3,
 				tasks, tasks.Select(task => inFolder("Task" + task)).ToArray(), tasks.Select(task => inFolder("Task" + task + ".log")).ToArray(),
 				SERVICE_NAME, fFolder);
 		}

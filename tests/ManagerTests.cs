@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using Mathworks.HpcServerSoaClient;
 using Xunit;
 
 // The tests share the process's trace listeners, environment and job table.
