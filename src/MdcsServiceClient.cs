@@ -83,20 +83,53 @@ namespace Mathworks.MdcsServiceProxy
 			{
 				// The call blocks its thread, so it gets a thread of its own rather than one of the pool's,
 				// which the channel needs to receive.
-				evaluation = fLastRequest.ContinueWith((previous, state) => Channel.evaluateTask(request), asyncState,
+				evaluation = fLastRequest.ContinueWith(previous => Channel.evaluateTask(request),
 					CancellationToken.None, TaskContinuationOptions.LongRunning, TaskScheduler.Default);
 				fLastRequest = evaluation;
 			}
-			if(callback != null)
-			{
-				evaluation.ContinueWith(finished => callback(finished));
-			}
-			return evaluation;
+			return new EvaluationAsyncResult(evaluation, callback, asyncState);
 		}
 
 		public evaluateTaskResponse EndevaluateTask(IAsyncResult result)
 		{
-			return ((Task<evaluateTaskResponse>)result).GetAwaiter().GetResult();
+			return ((EvaluationAsyncResult)result).evaluation.GetAwaiter().GetResult();
+		}
+
+		/// <summary>
+		/// One request's IAsyncResult. Its wait handle is its own, so that the caller may close it at
+		/// any time, also while the request is still running.
+		/// </summary>
+		private class EvaluationAsyncResult : IAsyncResult
+		{
+			private readonly ManualResetEvent fFinished;
+
+			public EvaluationAsyncResult(Task<evaluateTaskResponse> evaluation, AsyncCallback callback, object asyncState)
+			{
+				this.evaluation = evaluation;
+				AsyncState = asyncState;
+				fFinished = new ManualResetEvent(false);
+				evaluation.ContinueWith(finished =>
+				{
+					try
+					{
+						fFinished.Set();
+					}
+					catch(ObjectDisposedException)
+					{
+						// The caller has closed the handle and waits no more.
+					}
+					if(callback != null)
+					{
+						callback(this);
+					}
+				});
+			}
+
+			public Task<evaluateTaskResponse> evaluation { get; private set; }
+			public object AsyncState { get; private set; }
+			public WaitHandle AsyncWaitHandle { get { return fFinished; } }
+			public bool CompletedSynchronously { get { return false; } }
+			public bool IsCompleted { get { return evaluation.IsCompleted; } }
 		}
 	}
 }

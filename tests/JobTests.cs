@@ -54,7 +54,7 @@ namespace Mathworks.HpcServerSoaClient.Tests
 		[Fact]
 		public void everyTaskOfAJobRunsWithItsOwnLocation()
 		{
-			string jobName = submitThreeTasks("echo $TASK_LOCATION");
+			string jobName = submitTasks(3, "echo $TASK_LOCATION");
 
 			waitForJobsFinished(fManager.getJobIds(jobName));
 			for(int task = 1; task <= 3; task++)
@@ -77,7 +77,7 @@ namespace Mathworks.HpcServerSoaClient.Tests
 			Environment.SetEnvironmentVariable("HPCSERVERSOACLIENT_MAX_REQUESTS", "1");
 			try
 			{
-				submitThreeTasks("echo ran");
+				submitTasks(3, "echo ran");
 				waitFor(() => Enumerable.Range(1, 3).All(task => File.Exists(inFolder("Task" + task + ".log"))));
 			}
 			finally
@@ -109,8 +109,9 @@ namespace Mathworks.HpcServerSoaClient.Tests
 		[Fact]
 		public void closingARunningJobsClientEndsTheJob()
 		{
-			string jobName = fManager.submitSingleTaskSoaJob(SHELL, "-c \"sleep 20\"", 60, 5, null, null,
-				new string[0, 2], 1, 1, 1, inFolder("Task1"), inFolder("Task1.log"), SERVICE_NAME, fFolder);
+			string log = inFolder("Task1.log");
+			string jobName = fManager.submitSingleTaskSoaJob(SHELL, "-c \"sleep 3; echo late\"", 60, 5, null, null,
+				new string[0, 2], 1, 1, 1, inFolder("Task1"), log, SERVICE_NAME, fFolder);
 			int[] jobIds = fManager.getJobIds(jobName);
 			Thread.Sleep(1000);
 			Assert.Equal(JobState.Running, fScheduler.OpenJob(jobIds[0]).State);
@@ -119,6 +120,29 @@ namespace Mathworks.HpcServerSoaClient.Tests
 
 			Assert.True(isDropped(jobName));
 			waitForJobsFinished(jobIds);
+			Thread.Sleep(3000);
+			Assert.DoesNotContain("late", File.Exists(log) ? File.ReadAllText(log) : "");
+		}
+
+		[Fact]
+		public void closingAJobWithRequestsOutstandingLeavesLaterJobsRunning()
+		{
+			// The test host keeps running after an exception on another thread, which would end a program.
+			List<object> unhandled = new List<object>();
+			UnhandledExceptionEventHandler record = (sender, args) => unhandled.Add(args.ExceptionObject);
+			AppDomain.CurrentDomain.UnhandledException += record;
+			string jobName = submitTasks(20, "sleep 3");
+			Thread.Sleep(1500);
+
+			fManager.closeSoaClient(jobName);
+			Thread.Sleep(1000);
+			AppDomain.CurrentDomain.UnhandledException -= record;
+			Assert.Empty(unhandled);
+
+			string laterJobName = fManager.submitSingleTaskSoaJob(SHELL, "-c \"echo later\"", 60, 7, null, null,
+				new string[0, 2], 1, 1, 1, inFolder("Later"), inFolder("Later.log"), SERVICE_NAME, fFolder);
+			waitForJobsFinished(fManager.getJobIds(laterJobName));
+			Assert.Equal("later", File.ReadAllText(inFolder("Later.log")).Trim());
 		}
 
 		[Fact]
@@ -134,10 +158,10 @@ namespace Mathworks.HpcServerSoaClient.Tests
 			Assert.True(isDropped(jobName));
 		}
 
-		private string submitThreeTasks(string script)
+		private string submitTasks(int count, string script)
 		{
-			int[] tasks = { 1, 2, 3 };
-			return fManager.submitMultipleTaskSoaJob(SHELL, "-c \"" + script + "\"", 60, 2, null, null, new string[0, 2], 1, 3,
+			int[] tasks = Enumerable.Range(1, count).ToArray();
+			return fManager.submitMultipleTaskSoaJob(SHELL, "-c \"" + script + "\"", 60, 2, null, null, new string[0, 2], 1, count,
 				tasks, tasks.Select(task => inFolder("Task" + task)).ToArray(), tasks.Select(task => inFolder("Task" + task + ".log")).ToArray(),
 				SERVICE_NAME, fFolder);
 		}

@@ -4,7 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Threading.Tasks;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
 using Mathworks.MdcsServiceProxy;
 
 namespace MdcsService
@@ -44,15 +46,63 @@ namespace MdcsService
 				return new evaluateTaskResponse { evaluateTaskResult = COULD_NOT_START };
 			}
 
+			// The session stops the service when it ends; the command, and what it started, end with it.
+			int processId = process.Id;
+			EventHandler endCommand = (sender, args) => endProcessTree(processId);
+			ServiceHostBase host = OperationContext.Current.Host;
+			host.Closed += endCommand;
 			using(process)
 			{
-				// Reading blocks a thread, so the error stream gets a thread of its own rather than
-				// one of the pool's, which the service needs.
-				Task<string> error = Task.Factory.StartNew(() => process.StandardError.ReadToEnd(), TaskCreationOptions.LongRunning);
-				string output = process.StandardOutput.ReadToEnd();
-				process.WaitForExit();
-				File.AppendAllText(request.taskLogLocation, output + error.Result);
-				return new evaluateTaskResponse { evaluateTaskResult = process.ExitCode };
+				try
+				{
+					// Reading blocks a thread, so the error stream gets one of its own. It is a foreground
+					// thread, as the service's is, so that it is not ended before the service's when the
+					// program ends.
+					string error = null;
+					Thread errorReader = new Thread(() => error = process.StandardError.ReadToEnd());
+					errorReader.Start();
+					string output = process.StandardOutput.ReadToEnd();
+					errorReader.Join();
+					process.WaitForExit();
+					File.AppendAllText(request.taskLogLocation, output + error);
+					return new evaluateTaskResponse { evaluateTaskResult = process.ExitCode };
+				}
+				finally
+				{
+					host.Closed -= endCommand;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Ends a process and every process below it, each before its children, so that none starts
+		/// another once it has been seen.
+		/// </summary>
+		private static void endProcessTree(int processId)
+		{
+			List<int> tree = new List<int> { processId };
+			for(int i = 0; i < tree.Count; i++)
+			{
+				try
+				{
+					string children = File.ReadAllText(string.Format("/proc/{0}/task/{0}/children", tree[i]));
+					tree.AddRange(children.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse));
+				}
+				catch(IOException)
+				{
+					// The process has already ended.
+				}
+			}
+			foreach(int id in tree)
+			{
+				try
+				{
+					Process.GetProcessById(id).Kill();
+				}
+				catch(Exception)
+				{
+					// The process has already ended.
+				}
 			}
 		}
 	}
