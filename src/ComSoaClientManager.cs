@@ -15,8 +15,8 @@ namespace Mathworks.HpcServerSoaClient
     public class ComSoaClientManager : DisposableClass, IComSoaClientManager
     {
         /// <summary>
-        /// Shared by every manager instance in the process; starting logging twice replaces the
-        /// reference without removing the earlier listener.
+        /// Shared by every manager instance in the process; starting logging again stops the
+        /// earlier listener first.
         /// </summary>
         private static TimestampedTextWriterTraceListener sFileTraceWriter;
         
@@ -261,6 +261,10 @@ namespace Mathworks.HpcServerSoaClient
             // kept.
             if (filename.Length > 0)
             {
+                if (sFileTraceWriter != null)
+                {
+                    stopLoggingClientMessages();
+                }
                 sFileTraceWriter = new TimestampedTextWriterTraceListener(filename);
                 Trace.Listeners.Add(sFileTraceWriter);
             }

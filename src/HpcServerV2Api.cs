@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Security;
 using System.Text;
+using System.Threading;
 
 using Microsoft.Hpc.Scheduler;
 using Microsoft.Hpc.Scheduler.Properties;
@@ -16,6 +17,12 @@ namespace Mathworks.HpcServerSoaClient
     class HpcServerV2Api : DisposableClass
     {
         private const int HPC_SERVER_2008_VERSION = 2;
+
+        /// <summary>
+        /// How long to wait between lookups, and in all, for jobs of a name to appear on the scheduler.
+        /// </summary>
+        private const int FIND_JOBS_RETRY_INTERVAL_IN_MILLISECONDS = 100;
+        private const int FIND_JOBS_TIMEOUT_IN_MILLISECONDS = 10000;
 
         private IScheduler fScheduler;
         private bool fIsConnected;
@@ -37,16 +44,23 @@ namespace Mathworks.HpcServerSoaClient
 
             fIsConnected = false;
 
-            // If Connect or the version check throws, the scheduler created above is not disposed
-            // by this constructor.
-            fScheduler.Connect(schedName);
-
-            fIsConnected = true;
-
-            fHpcServerVersion = getServerVersionFromScheduler();
-            if (fHpcServerVersion != HPC_SERVER_2008_VERSION)
+            try
             {
-                throw new HpcServerClientException(String.Format("HpcServerV2Api.HpcServerV2Api: HpcServerV2Api does not support HPC Server scheduler version {0}.", fHpcServerVersion));
+                fScheduler.Connect(schedName);
+
+                fIsConnected = true;
+
+                fHpcServerVersion = getServerVersionFromScheduler();
+                if (fHpcServerVersion != HPC_SERVER_2008_VERSION)
+                {
+                    throw new HpcServerClientException(String.Format("HpcServerV2Api.HpcServerV2Api: HpcServerV2Api does not support HPC Server scheduler version {0}.", fHpcServerVersion));
+                }
+            }
+            catch (Exception)
+            {
+                /* The caller gets no instance to dispose, so dispose the scheduler created above. */
+                fScheduler.Dispose();
+                throw;
             }
         }
 
@@ -188,8 +202,9 @@ namespace Mathworks.HpcServerSoaClient
             ISchedulerJob[] jobs = null;
             try
             {
-                // Repeats the query with no delay or limit until enough jobs appear, so a name
-                // that never matches loops forever.
+                // Repeats the query until enough jobs appear, as a session may not have added them
+                // yet, and gives up once the timeout has passed.
+                DateTime findJobsDeadline = DateTime.Now.AddMilliseconds(FIND_JOBS_TIMEOUT_IN_MILLISECONDS);
                 while (numberOfFoundJobs < numberOfExpectedJobs)
                 {
                     numberOfFoundJobs = 0;
@@ -220,6 +235,16 @@ namespace Mathworks.HpcServerSoaClient
                                 break;
                             }
                         }
+                    }
+
+                    if (numberOfFoundJobs < numberOfExpectedJobs)
+                    {
+                        if (DateTime.Now > findJobsDeadline)
+                        {
+                            throw new HpcServerClientException(String.Format("HpcServerV2Api.findJobsfromNameAndType: Found {0} of {1} jobs with name {2} and type {3}.",
+                                                                             numberOfFoundJobs, numberOfExpectedJobs, jobName, jobType));
+                        }
+                        Thread.Sleep(FIND_JOBS_RETRY_INTERVAL_IN_MILLISECONDS);
                     }
                 }
             }

@@ -258,13 +258,17 @@ namespace Mathworks.HpcServerSoaClient
 					bool done = false;
 					while(!done)
 					{
-						// A one-second poll; throwIfNeedToStop runs after every wakeup, whether or
-						// not creation has finished.
+						// A one-second poll; throwIfNeedToStop runs after every wakeup, and once
+						// creation has finished only after the session is stored, so that it is closed.
 						done = asyncResult.AsyncWaitHandle.WaitOne(ASYNCHRONOUS_FUNCTION_CALL_TIMEOUT_IN_MILLISECONDS, false);
-						this.throwIfNeedToStop();
+						if(!done)
+						{
+							this.throwIfNeedToStop();
+						}
 					}
 
 					this.fSchedulerSession = Session.EndCreateSession(asyncResult);
+					this.throwIfNeedToStop();
 					Trace.WriteLine("SoaClient.createSessionAndProxyClientInterruptible: Session created.", this.fTracePrefix);
 				}
 
@@ -586,8 +590,8 @@ namespace Mathworks.HpcServerSoaClient
 		}
 
 		/// <summary>
-		/// The environment variable overrides the limit. Otherwise the limit is max(100, 2*max
-		/// units); for example, 80 units give 160.
+		/// A positive value in the environment variable overrides the limit. Otherwise the limit is
+		/// max(100, 2*max units); for example, 80 units give 160.
 		/// </summary>
 		private int getMaxBrokerRequests()
 		{
@@ -599,7 +603,7 @@ namespace Mathworks.HpcServerSoaClient
 			{
 				if(!int.TryParse(Environment.GetEnvironmentVariable(
 										MAX_SIMULTANEOUS_BROKER_REQUESTS_ENVIRONMENT_VARIABLE), 
-										out maxBrokerRequests))
+										out maxBrokerRequests) || maxBrokerRequests <= 0)
 				{
 					maxBrokerRequests = Math.Max(DEFAULT_MAX_SIMULTANEOUS_BROKER_REQUESTS, minNumBrokerRequests);
 				}

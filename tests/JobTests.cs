@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Hpc.Scheduler;
 using Microsoft.Hpc.Scheduler.Properties;
 using Xunit;
@@ -104,6 +105,19 @@ namespace Mathworks.HpcServerSoaClient.Tests
 		public void jobIdsOfAnUnknownJobAreRefused()
 		{
 			Assert.Throws<HpcServerClientException>(() => fManager.getJobIds(ComSoaClientManager.generateUniqueJobName(4)));
+		}
+
+		[Fact]
+		public async Task submitWhoseSessionMakesNoJobsFails()
+		{
+			// The connection is to this machine, but no session reaches a head node of this name.
+			ComSoaClientManager manager = new ComSoaClientManager("no-such-head-node", fScheduler);
+			Task<Exception> submit = Task.Run(() => Record.Exception(() => manager.submitSingleTaskSoaJob(SHELL, "-c true", 60, 8, null, null,
+				new string[0, 2], 1, 1, 1, inFolder("Task1"), inFolder("Task1.log"), SERVICE_NAME, fFolder)));
+
+			Assert.Same(submit, await Task.WhenAny(submit, Task.Delay(30000)));
+			Assert.IsAssignableFrom<HpcServerClientException>(await submit);
+			manager.close();
 		}
 
 		[Fact]
