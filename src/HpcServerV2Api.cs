@@ -178,10 +178,10 @@ namespace Mathworks.HpcServerSoaClient
                  * two jobs with this name: one of type "Service" and one of type "Broker".
                  */
                 ISchedulerJob[] serviceJobs = findJobsfromNameAndType(serviceJobName, JobType.Service, 1);
-                ISchedulerJob[] soaJobs = findJobsfromNameAndType(serviceJobName, JobType.Broker, 1);
+                ISchedulerJob[] brokerJobs = findJobsfromNameAndType(serviceJobName, JobType.Broker, 1);
 
                 // Always returns exactly two jobs, the Service job first and then the Broker job.
-                jobs = new ISchedulerJob[2] { serviceJobs[0], soaJobs[0] };
+                jobs = new ISchedulerJob[2] { serviceJobs[0], brokerJobs[0] };
             }
             catch (Exception e)
             {
@@ -273,7 +273,7 @@ namespace Mathworks.HpcServerSoaClient
             /* Store any IDs that fail during the wrapper call.  
              * The existence of this structure indicates a failure in the wrapper call.
              */
-            Collection<int> canceledJobIds = new Collection<int>();
+            Collection<int> failedJobIds = new Collection<int>();
 
             /* Attempt to cancel all jobs, mark those that failed so we can
              * report it to the user.  Jobs that are already finishing, finished,
@@ -304,19 +304,18 @@ namespace Mathworks.HpcServerSoaClient
                 {
                     Trace.WriteLine(String.Format("HpcServerV2Api.cancelJobs: Error cancelling job with ID {0}.  Reason: {1}", job.Id, e));
 
-                    // Despite its name, this collection holds the IDs that failed to cancel.
-                    canceledJobIds.Add(job.Id);
+                    failedJobIds.Add(job.Id);
                 }
             }
 
             /* If we failed to cancel any jobs throw an exception and include the jobs which we failed
              * to remove from the scheduler. */
-            if (canceledJobIds.Count > 0)
+            if (failedJobIds.Count > 0)
             {
                 StringBuilder exceptionMessage = new StringBuilder("Failed to cancel the following jobs on the scheduler:");
-                foreach (int canceledJobId in canceledJobIds)
+                foreach (int failedJobId in failedJobIds)
                 {
-                    exceptionMessage.AppendFormat(" {0}", canceledJobId);
+                    exceptionMessage.AppendFormat(" {0}", failedJobId);
                 }
 
                 throw new HpcServerClientException(exceptionMessage.ToString());
