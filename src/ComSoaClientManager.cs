@@ -45,8 +45,8 @@ namespace Mathworks.HpcServerSoaClient
 
             fSchedulerHostname = null;
 
-            uint initDictSize = 1;
-            fSoaClientDictionary = new Dictionary<string, SoaClient>((int)initDictSize);
+            int initDictSize = 1;
+            fSoaClientDictionary = new Dictionary<string, SoaClient>(initDictSize);
 
             fHpcServerWrapper = null;
             
@@ -97,11 +97,11 @@ namespace Mathworks.HpcServerSoaClient
             }
             catch (Exception e)
             {
-                string execptionMessage = String.Format("ComSoaClientManager.connectToScheduler: Failed to connect to scheduler on {0}.",
+                string exceptionMessage = String.Format("ComSoaClientManager.connectToScheduler: Failed to connect to scheduler on {0}.",
                     fSchedulerHostname);
 
                 Trace.WriteLine(String.Format("{0}. Reason: {1}",
-                    execptionMessage, e));
+                    exceptionMessage, e));
 
                 // Resetting both fields lets the caller retry connectToScheduler after a failure.
                 fSchedulerHostname = null;
