@@ -443,13 +443,6 @@ namespace Mathworks.HpcServerSoaClient
 				}
 			}
 
-			// The summary built here is not written to the trace.
-			StringBuilder jaggedStrBuilder = new StringBuilder("SoaClient.createJaggedWaitHandleArray: Size of jagged array: ");
-			foreach(WaitHandle[] waitHandles in waitHandles2D)
-			{
-				jaggedStrBuilder.AppendFormat("[{0}] ", waitHandles.Length);
-			}
-
 			return waitHandles2D;
 		}
 
@@ -532,12 +525,10 @@ namespace Mathworks.HpcServerSoaClient
 		private int[] getTimeoutValues(int numBlocks)
 		{
 			int totalTimeoutInMs   = SoaClient.ASYNCHRONOUS_FUNCTION_CALL_TIMEOUT_IN_MILLISECONDS;
-			int quotient           = (int)Math.Floor((double)(totalTimeoutInMs/numBlocks));
+			int quotient           = totalTimeoutInMs/numBlocks;
 
 			int baseValue          = 1;
-			int[] expValues        = new int[]{1, 2, 4, 8, 16, 32, 
-													WAIT_HANDLE_BLOCK_SIZE, 
-													WAIT_HANDLE_BLOCK_SIZE*2};
+			int[] expValues        = new int[]{1, 2, 4, 8, 16, 32, 64, 128};
 
 			int sum                = 0;
 			foreach(int val in expValues)
